@@ -38,7 +38,7 @@ namespace CadBlockCloud
                                   | PaletteSetStyles.ShowCloseButton;
                 _paletteSet.MinimumSize = new Size(320, 420);
 
-                var control = new BlockPaletteControl();
+                var control = new UI.BlockPaletteControl();
                 _paletteSet.AddVisual("图块库", control);
                 _paletteSet.DockEnabled = DockSides.Left | DockSides.Right;
             }
