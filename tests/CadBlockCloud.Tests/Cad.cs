@@ -26,6 +26,45 @@ public static class Cad
 
     static Cad() => Host.NetLoad(typeof(InsertCommand).Assembly.Location);
 
+    /// <summary>Two named blocks (Door, Window), a reference to Door and two other entities, beside
+    /// the records that uploads pass over: layouts, an anonymous block, an external reference and a
+    /// block that depends on it.</summary>
+    public const string Drawing = """
+        {"blocks":[
+          {"name":"*Model_Space","entities":[
+            {"handle":"A1","type":"LINE","start":[0,0,0],"end":[10,0,0]},
+            {"handle":"A2","type":"INSERT","block":"Door","position":[5,5,0]},
+            {"handle":"A3","type":"CIRCLE","center":[3,3,0],"radius":2}]},
+          {"name":"*Paper_Space"},
+          {"name":"Door","entities":[
+            {"handle":"B1","type":"LINE","start":[0,0,0],"end":[0,2,0]},
+            {"handle":"B2","type":"ARC","center":[0,0,0],"radius":1}]},
+          {"name":"Window","entities":[{"handle":"C1","type":"LWPOLYLINE","points":[[0,0],[1,0],[1,1]]}]},
+          {"name":"*U1"},
+          {"name":"Site","xref":true},
+          {"name":"Site|Tree"}
+        ]}
+        """;
+
+    public static Document OpenDrawing(string json = Drawing)
+    {
+        string path = Path.GetTempFileName();
+        File.WriteAllText(path, json);
+        var db = new Database(false, false);
+        db.ReadDwgFile(path, FileOpenMode.OpenForReadAndReadShare, true, "");
+        return Open(db);
+    }
+
+    /// <summary>Signs in and uploads the drawing's blocks with CadBlockBatch under a new category.</summary>
+    public static string UploadDrawingBlocks()
+    {
+        Server.SignIn();
+        OpenDrawing();
+        string slug = Server.NewName("cat");
+        Execute("CadBlockBatch", slug + "\n");
+        return slug;
+    }
+
     public static Document Open(Database db)
     {
         var doc = new Document(db);
