@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -63,6 +64,15 @@ public static class Cad
         string slug = Server.NewName("cat");
         Execute("CadBlockBatch", slug + "\n");
         return slug;
+    }
+
+    /// <summary>The kinds of the entities in a block record of the drawing, in order.</summary>
+    public static string[] Kinds(Database db, string blockName)
+    {
+        using var tr = db.TransactionManager.StartTransaction();
+        var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
+        var record = (BlockTableRecord)tr.GetObject(bt[blockName], OpenMode.ForRead);
+        return record.Select(id => tr.GetObject(id, OpenMode.ForRead) is PlainEntity e ? e.Kind : "INSERT").ToArray();
     }
 
     public static Document Open(Database db)

@@ -1,8 +1,10 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Autodesk.AutoCAD.DatabaseServices;
 using CadBlockCloud.Services;
 
 namespace CadBlockCloud.Tests;
@@ -35,6 +37,15 @@ public static class Server
         AuthService.Save(auth.Token!, auth.User!);
         SettingsService.Save(new Settings { ServerUrl = Url });
         return auth.Token!;
+    }
+
+    /// <summary>The kinds of the entities in the file stored for a block.</summary>
+    public static string[] FileKinds(string blockId)
+    {
+        string path = Client(SignIn()).DownloadBlockFileAsync(blockId, Directory.CreateTempSubdirectory().FullName).GetAwaiter().GetResult();
+        var db = new Database(false, true);
+        db.ReadDwgFile(path, FileOpenMode.OpenForReadAndReadShare, true, "");
+        return Cad.Kinds(db, BlockTableRecord.ModelSpace);
     }
 
     /// <summary>The blocks the server lists for a query, as JSON (BlockInfo needs WPF).</summary>
