@@ -171,8 +171,8 @@ namespace CadBlockCloud.Commands
                     pdo.DefaultValue = 0.0;
                     pdo.UseDefaultValue = true;
                     PromptDoubleResult pdr = ed.GetDouble(pdo);
-                    // The entered value is assigned to Rotation as-is, which the API reads in
-                    // radians, so an entry of 90 is not a quarter turn.
+                    // The entered value is in degrees; Rotation takes radians, so it is converted
+                    // where the reference is made.
                     if (pdr.Status == PromptStatus.OK) rotation = pdr.Value;
                 }
 
@@ -190,7 +190,7 @@ namespace CadBlockCloud.Commands
                         BlockReference br = new BlockReference(pt, defId)
                         {
                             ScaleFactors = new Scale3d(scale, scale, scale),
-                            Rotation = rotation,
+                            Rotation = rotation * Math.PI / 180.0,
                             Layer = "0"
                         };
                         space.AppendEntity(br);

@@ -47,10 +47,16 @@ public static class Cad
         ]}
         """;
 
-    public static Document OpenDrawing(string json = Drawing)
+    public static string WriteDrawing(string json = Drawing)
     {
         string path = Path.GetTempFileName();
         File.WriteAllText(path, json);
+        return path;
+    }
+
+    public static Document OpenDrawing(string json = Drawing)
+    {
+        string path = WriteDrawing(json);
         var db = new Database(false, false);
         db.ReadDwgFile(path, FileOpenMode.OpenForReadAndReadShare, true, "");
         return Open(db);
@@ -73,6 +79,15 @@ public static class Cad
         var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
         var record = (BlockTableRecord)tr.GetObject(bt[blockName], OpenMode.ForRead);
         return record.Select(id => tr.GetObject(id, OpenMode.ForRead) is PlainEntity e ? e.Kind : "INSERT").ToArray();
+    }
+
+    /// <summary>The block references in the drawing's model space.</summary>
+    public static BlockReference[] References(Database db)
+    {
+        using var tr = db.TransactionManager.StartTransaction();
+        var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
+        var space = (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead);
+        return space.Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<BlockReference>().ToArray();
     }
 
     public static Document Open(Database db)
