@@ -122,7 +122,11 @@ namespace CadBlockCloud.UI
             menu.Items.Add(new Separator());
 
             var logoutItem = new MenuItem { Header = "退出登录" };
-            logoutItem.Click += (s, e) => DoLogout();
+            logoutItem.Click += (s, e) =>
+            {
+                AuthService.Clear();
+                DoLogout();
+            };
             menu.Items.Add(logoutItem);
 
             menu.IsOpen = true;
@@ -131,7 +135,7 @@ namespace CadBlockCloud.UI
         private void DoLogout()
         {
             // Clearing the token means later API calls go out anonymously. The saved token on disk
-            // is not touched here.
+            // is removed by the sign-out menu item, not here, so a failed start-up check keeps it.
             _api.SetToken(null);
             _isLoggedIn = false;
             _currentUser = null;
@@ -389,11 +393,10 @@ namespace CadBlockCloud.UI
             if (block == null) return;
 
             _selectedBlock = block;
-            ShowPreview(block);
-            // The thumbnail is requested only on first selection of a card. ShowPreview ran just
-            // before, so on the first click the preview may stay empty until the card is picked
-            // again.
+            // The thumbnail is requested before the preview is shown, so the first click on a card
+            // already shows its image.
             LoadBlockThumbnailAsync(block);
+            ShowPreview(block);
 
             // A double-click arrives as a second MouseDown with ClickCount 2. The first click has
             // already selected and previewed the block.
