@@ -44,7 +44,6 @@ public readonly struct ObjectId
     internal ObjectId(DBObject obj) => Object = obj;
     internal DBObject? Object { get; }
     public static ObjectId Null => default;
-    public bool IsNull => Object == null;
 }
 
 public class ObjectIdCollection : List<ObjectId>

@@ -21,8 +21,7 @@ public enum CommandFlags
 public sealed class CommandMethodAttribute : Attribute
 {
     public CommandMethodAttribute(string globalName) => GlobalName = globalName;
-    public CommandMethodAttribute(string globalName, CommandFlags flags) : this(globalName) => Flags = flags;
+    public CommandMethodAttribute(string globalName, CommandFlags flags) : this(globalName) { }
 
     public string GlobalName { get; }
-    public CommandFlags Flags { get; }
 }

@@ -17,16 +17,14 @@ public enum PaletteSetStyles
 [Flags]
 public enum DockSides
 {
-    None = 0,
     Left = 1,
     Right = 2
 }
 
 public class PaletteSet
 {
-    public PaletteSet(string name, Guid toolId) => Name = name;
+    public PaletteSet(string name, Guid toolId) { }
 
-    public string Name { get; }
     public PaletteSetStyles Style { get; set; }
     public Size MinimumSize { get; set; }
     public DockSides DockEnabled { get; set; }

@@ -22,9 +22,9 @@ public static class Host
     public static void Main(string[] args)
     {
         string? path = args.FirstOrDefault();
-        var db = new Database(path == null || !File.Exists(path), false);
-        if (path != null && File.Exists(path))
-            db.ReadDwgFile(path, FileOpenMode.OpenForReadAndReadShare, true, "");
+        bool exists = File.Exists(path);
+        var db = new Database(!exists, false);
+        if (exists) db.ReadDwgFile(path!, FileOpenMode.OpenForReadAndReadShare, true, "");
         Application.DocumentManager.MdiActiveDocument = new Document(db);
         NetLoad(Path.Combine(AppContext.BaseDirectory, "CadBlockCloud.dll"));
 
