@@ -113,9 +113,12 @@ public class BlockTableRecord : DBObject, IEnumerable<ObjectId>
 
     internal bool Is(string name) => Name.Equals(name, StringComparison.OrdinalIgnoreCase);
 
-    public ObjectId AppendEntity(Entity entity)
+    public ObjectId AppendEntity(Entity entity) => Append(entity, 0);
+
+    /// <summary>Appends the entity under its own handle where that one is free.</summary>
+    internal ObjectId Append(Entity entity, long handle)
     {
-        Database!.Register(entity);
+        Database!.Register(entity, handle);
         entity.Owner = this;
         Entities.Add(entity);
         return entity.ObjectId;
@@ -243,9 +246,7 @@ public class Database : IDisposable
                 }
                 else entity = new PlainEntity(kind, data);
                 entity.Layer = layer;
-                Register(entity, handle);
-                entity.Owner = record;
-                record.Entities.Add(entity);
+                record.Append(entity, handle);
             }
         }
         foreach (var (reference, block) in references) reference.BlockTableRecord = _blockTable[block];
