@@ -54,13 +54,14 @@ public static class Cad
         return path;
     }
 
-    public static Document OpenDrawing(string json = Drawing)
+    public static Database Read(string path)
     {
-        string path = WriteDrawing(json);
-        var db = new Database(false, false);
+        var db = new Database(false, true);
         db.ReadDwgFile(path, FileOpenMode.OpenForReadAndReadShare, true, "");
-        return Open(db);
+        return db;
     }
+
+    public static Document OpenDrawing(string json = Drawing) => Open(Read(WriteDrawing(json)));
 
     /// <summary>Signs in and uploads the drawing's blocks with CadBlockBatch under a new category.</summary>
     public static string UploadDrawingBlocks()
@@ -72,23 +73,22 @@ public static class Cad
         return slug;
     }
 
-    /// <summary>The kinds of the entities in a block record of the drawing, in order.</summary>
-    public static string[] Kinds(Database db, string blockName)
+    /// <summary>The entities in a block record of the drawing, in order.</summary>
+    private static DBObject[] Entities(Database db, string blockName)
     {
         using var tr = db.TransactionManager.StartTransaction();
         var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
         var record = (BlockTableRecord)tr.GetObject(bt[blockName], OpenMode.ForRead);
-        return record.Select(id => tr.GetObject(id, OpenMode.ForRead) is PlainEntity e ? e.Kind : "INSERT").ToArray();
+        return record.Select(id => tr.GetObject(id, OpenMode.ForRead)).ToArray();
     }
+
+    /// <summary>The kinds of the entities in a block record of the drawing, in order.</summary>
+    public static string[] Kinds(Database db, string blockName)
+        => Entities(db, blockName).Select(e => e is PlainEntity p ? p.Kind : "INSERT").ToArray();
 
     /// <summary>The block references in the drawing's model space.</summary>
     public static BlockReference[] References(Database db)
-    {
-        using var tr = db.TransactionManager.StartTransaction();
-        var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
-        var space = (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead);
-        return space.Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<BlockReference>().ToArray();
-    }
+        => Entities(db, BlockTableRecord.ModelSpace).OfType<BlockReference>().ToArray();
 
     public static Document Open(Database db)
     {

@@ -43,9 +43,7 @@ public static class Server
     public static string[] FileKinds(string blockId)
     {
         string path = Client(SignIn()).DownloadBlockFileAsync(blockId, Directory.CreateTempSubdirectory().FullName).GetAwaiter().GetResult();
-        var db = new Database(false, true);
-        db.ReadDwgFile(path, FileOpenMode.OpenForReadAndReadShare, true, "");
-        return Cad.Kinds(db, BlockTableRecord.ModelSpace);
+        return Cad.Kinds(Cad.Read(path), BlockTableRecord.ModelSpace);
     }
 
     /// <summary>The blocks the server lists for a query, as JSON (BlockInfo needs WPF).</summary>
