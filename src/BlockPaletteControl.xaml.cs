@@ -9,6 +9,7 @@ namespace CadBlockCloud
         /// </summary>
         public BlockPaletteControl()
         {
+            InitializeComponent();
         }
     }
 }

@@ -92,12 +92,11 @@ public class BatchImportCommand
 
         foreach (string name in blockNames)
         {
+            // A fresh GUID per block keeps temp files from colliding between blocks and between
+            // concurrent runs. Declared before the try so the finally block can delete it.
+            string tmpFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"cbc_{Guid.NewGuid():N}.dwg");
             try
             {
-                // A fresh GUID per block keeps temp files from colliding between blocks and
-                // between concurrent runs.
-                string tmpFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"cbc_{Guid.NewGuid():N}.dwg");
-
                 // 导出该块为独立 DWG
                 using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
                 {
@@ -147,14 +146,16 @@ public class BatchImportCommand
                     // shows 80 characters plus "...".
                     ed.WriteMessage("\n  ✗ " + name + ": " + Truncate(body, 80));
                 }
-
-                // 清理临时文件
-                try { System.IO.File.Delete(tmpFile); } catch { }
             }
             catch (System.Exception ex)
             {
                 fail++;
                 ed.WriteMessage("\n  ✗ " + name + ": " + ex.Message);
+            }
+            finally
+            {
+                // 清理临时文件
+                try { System.IO.File.Delete(tmpFile); } catch { }
             }
         }
 

@@ -205,6 +205,13 @@ public class ImportCommands
                 }
                 ms.AssumeOwnershipOf(idArr);
 
+                // The selected objects now live in the new block, so a reference to it at the origin
+                // puts them back in the current space where they were.
+                var space = (BlockTableRecord)tr.GetObject(doc.Database.CurrentSpaceId, OpenMode.ForWrite);
+                var blockRef = new BlockReference(Point3d.Origin, newRef);
+                space.AppendEntity(blockRef);
+                tr.AddNewlyCreatedDBObject(blockRef, true);
+
                 // Wblock 新块
                 using (Database tempDb = new Database(true, true))
                 {

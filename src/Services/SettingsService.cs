@@ -42,11 +42,14 @@ public static class SettingsService
 
     /// <summary>
     /// Each call reloads and rewrites the file, so it always works from the latest settings on disk
-    /// instead of an in-memory copy.
+    /// instead of an in-memory copy. A file that is there but can't be read is left as it is, not
+    /// overwritten with the defaults.
     /// </summary>
     public static void AddRecent(string blockId)
     {
-        var s = Load();
+        Settings s;
+        try { s = File.Exists(FilePath) ? JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath)) ?? new Settings() : new Settings(); }
+        catch { return; }
         // Removing first keeps IDs unique; re-adding an existing ID moves it to the front.
         s.RecentBlockIds.Remove(blockId);
         s.RecentBlockIds.Insert(0, blockId);

@@ -176,10 +176,12 @@ namespace CadBlockCloud.UI
                     DoLogout();
                 }
             }
-            catch
+            catch (ApiException)
             {
+                // The server refused the token. A network failure keeps the user signed in.
                 DoLogout();
             }
+            catch { }
         }
 
         // ---------- 云端分类 ----------
@@ -664,6 +666,10 @@ namespace CadBlockCloud.UI
                 {
                     var name = System.IO.Path.GetFileName(f);
                     var dest = System.IO.Path.Combine(SettingsService.LocalLibraryDir, name);
+                    // A file dropped from the library folder itself is there already: deleting it
+                    // before the copy would lose it.
+                    if (string.Equals(System.IO.Path.GetFullPath(f), System.IO.Path.GetFullPath(dest), StringComparison.OrdinalIgnoreCase))
+                        continue;
                     // File.Copy without the overwrite argument throws if the target exists.
                     // Deleting first makes a dropped file replace a same-named one. Duplicate
                     // names within one drop keep the last.

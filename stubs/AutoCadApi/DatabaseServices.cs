@@ -192,6 +192,8 @@ public class Database : IDisposable
     }
 
     public ObjectId BlockTableId => _blockTable.ObjectId;
+    /// <summary>Model space: the host works in no other space.</summary>
+    public ObjectId CurrentSpaceId => ModelSpace.ObjectId;
     public TransactionManager TransactionManager { get; } = new();
 
     private BlockTableRecord ModelSpace => _blockTable.Find(BlockTableRecord.ModelSpace)

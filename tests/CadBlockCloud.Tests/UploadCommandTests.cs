@@ -1,7 +1,7 @@
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using CadBlockCloud.Models;
 using CadBlockCloud.Services;
 using Xunit;
@@ -62,7 +62,9 @@ public class UploadCommandTests
 
         // "Door #" is cleaned to "Door", which the drawing has already.
         Assert.Equal(new[] { "LINE", "CIRCLE" }, Cad.Kinds(doc.Database, "Door_1"));
-        Assert.Equal(new[] { "INSERT" }, Cad.Kinds(doc.Database, BlockTableRecord.ModelSpace));
+        // The selected objects stay in the drawing, through a reference to the new block at the origin.
+        Assert.Equal(new[] { ("Door", new Point3d(5, 5, 0)), ("Door_1", Point3d.Origin) },
+            Cad.References(doc.Database).Select(r => (r.Name, r.Position)));
         var block = Assert.Single(await Server.Blocks("category=" + slug));
         Assert.Equal("Door", Name(block));
         Assert.Equal(new[] { "LINE", "CIRCLE" }, Server.FileKinds(Id(block)));
