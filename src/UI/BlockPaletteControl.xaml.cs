@@ -362,7 +362,7 @@ namespace CadBlockCloud.UI
             }
         }
 
-        private void LoadBlockThumbnailAsync(BlockInfo block)
+        private void LoadBlockThumbnail(BlockInfo block)
         {
             if (block == null || string.IsNullOrEmpty(block.Id)) return;
             // Local files have no server thumbnail, so they show a blank image.
@@ -397,7 +397,7 @@ namespace CadBlockCloud.UI
             _selectedBlock = block;
             // The thumbnail is requested before the preview is shown, so the first click on a card
             // already shows its image.
-            LoadBlockThumbnailAsync(block);
+            LoadBlockThumbnail(block);
             ShowPreview(block);
 
             // A double-click arrives as a second MouseDown with ClickCount 2. The first click has
