@@ -187,28 +187,28 @@ public class ImportCommands
                 while (bt.Has(btrName)) btrName = $"{name}_{i++}";
 
                 // 需要 ForWrite 才能 Add
-                BlockTableRecord ms = new BlockTableRecord { Name = btrName, Origin = Point3d.Origin };
+                BlockTableRecord btr = new BlockTableRecord { Name = btrName, Origin = Point3d.Origin };
                 // The block table was opened for read, and Add requires write access.
                 bt.UpgradeOpen();
-                var newRef = bt.Add(ms);
+                var btrId = bt.Add(btr);
                 // Registers the new record with the transaction so it is committed or rolled back
                 // along with it.
-                tr.AddNewlyCreatedDBObject(ms, true);
+                tr.AddNewlyCreatedDBObject(btr, true);
 
                 var idArr = new ObjectIdCollection(ids);
 
                 // 转换对象 owner 到新块表记录
-                ms.AssumeOwnershipOf(idArr);
+                btr.AssumeOwnershipOf(idArr);
                 foreach (ObjectId id in idArr)
                 {
                     tr.GetObject(id, OpenMode.ForRead);
                 }
-                ms.AssumeOwnershipOf(idArr);
+                btr.AssumeOwnershipOf(idArr);
 
                 // The selected objects now live in the new block, so a reference to it at the origin
                 // puts them back in the current space where they were.
                 var space = (BlockTableRecord)tr.GetObject(doc.Database.CurrentSpaceId, OpenMode.ForWrite);
-                var blockRef = new BlockReference(Point3d.Origin, newRef);
+                var blockRef = new BlockReference(Point3d.Origin, btrId);
                 space.AppendEntity(blockRef);
                 tr.AddNewlyCreatedDBObject(blockRef, true);
 
@@ -217,7 +217,7 @@ public class ImportCommands
                 {
                     // Exports by the id returned from Add, not by name, so the suffixed record is
                     // the one written.
-                    var exportIds = new ObjectIdCollection { newRef };
+                    var exportIds = new ObjectIdCollection { btrId };
                     tempDb.Wblock(doc.Database, exportIds, Point3d.Origin, DuplicateRecordCloning.Replace);
                     tempDb.SaveAs(tmpFile, DwgVersion.Current);
                 }
