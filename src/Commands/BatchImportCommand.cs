@@ -46,15 +46,15 @@ public class BatchImportCommand
         }
 
         // 询问分类
-        var csPrompt = ed.GetString(new PromptStringOptions("\n分类(可空,默认「我的上传」) <my-uploads>: ")
+        var catRes = ed.GetString(new PromptStringOptions("\n分类(可空,默认「我的上传」) <my-uploads>: ")
         {
             DefaultValue = "my-uploads",
             UseDefaultValue = true,
             AllowSpaces = false
         });
         // Cancel or Escape ends the command before anything is exported or uploaded.
-        if (csPrompt.Status != PromptStatus.OK) return;
-        string category = csPrompt.StringResult;
+        if (catRes.Status != PromptStatus.OK) return;
+        string category = catRes.StringResult;
 
         // 先收集所有块名（事务读）
         var blockNames = new List<string>();
@@ -63,13 +63,13 @@ public class BatchImportCommand
             BlockTable bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
             foreach (ObjectId id in bt)
             {
-                BlockTableRecord br = tr.GetObject(id, OpenMode.ForRead) as BlockTableRecord;
+                BlockTableRecord btr = tr.GetObject(id, OpenMode.ForRead) as BlockTableRecord;
                 // Skips layouts (model and paper space), anonymous blocks, external-reference and
                 // xref-dependent records, and any name starting with '*'. Only user-named
                 // definitions get uploaded.
-                if (br == null || br.IsLayout || br.IsAnonymous || br.IsFromExternalReference || br.IsDependent || br.Name.StartsWith("*"))
+                if (btr == null || btr.IsLayout || btr.IsAnonymous || btr.IsFromExternalReference || btr.IsDependent || btr.Name.StartsWith("*"))
                     continue;
-                blockNames.Add(br.Name);
+                blockNames.Add(btr.Name);
             }
             tr.Commit();
         }
