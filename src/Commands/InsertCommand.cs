@@ -52,13 +52,13 @@ namespace CadBlockCloud.Commands
             InsertCommand.PendingBlockName = null;
             InsertCommand.PendingLocalPath = null;
             InsertCommand.PendingReplace = false;
-            Document mdiActiveDocument = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             // 如果没有打开的 DWG 文档，无法进行插入操作，直接返回
-            if (mdiActiveDocument == null)
+            if (doc == null)
             {
                 return;
             }
-            Editor editor = mdiActiveDocument.Editor;
+            Editor editor = doc.Editor;
             // 如果没有待插入的图块，提示用户
             if (string.IsNullOrEmpty(blockId) && string.IsNullOrEmpty(localPath))
             {
@@ -81,8 +81,7 @@ namespace CadBlockCloud.Commands
                     ApiClient apiClient = new ApiClient();
                     Settings settings = SettingsService.Load();
                     apiClient.BaseUrl = settings.ServerUrl;
-                    Models.UserInfo userInfo;
-                    string token = AuthService.LoadToken(out userInfo);
+                    string token = AuthService.LoadToken(out _);
                     if (!string.IsNullOrEmpty(token))
                     {
                         apiClient.SetToken(token);
@@ -106,10 +105,10 @@ namespace CadBlockCloud.Commands
             }
             if (replace)
             {
-                DoReplace(mdiActiveDocument, editor, filePath, blockName);
+                DoReplace(doc, editor, filePath, blockName);
                 return;
             }
-            DoInsert(mdiActiveDocument, editor, filePath, blockName);
+            DoInsert(doc, editor, filePath, blockName);
         }
 
         private void DoInsert(Autodesk.AutoCAD.ApplicationServices.Document doc, Editor ed, string filePath, string blockName)
