@@ -183,7 +183,7 @@ namespace CadBlockCloud.Commands
                         BlockTableRecord space = (BlockTableRecord)tr.GetObject(
                             bt[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
 
-                        // defId is the model-space copy of the definition from the load step; each
+                        // defId is the block definition added in the load step; each
                         // reference is committed in its own transaction, so a failed placement
                         // does not undo earlier ones.
                         BlockReference br = new BlockReference(pt, defId)
