@@ -21,13 +21,21 @@ public static class SettingsService
     {
         try
         {
-            if (!File.Exists(FilePath)) return new Settings();
-            var json = File.ReadAllText(FilePath);
-            // This uses the default serializer options rather than ApiResponse.JsonOpts, so
-            // property names must match exactly in case.
-            return JsonSerializer.Deserialize<Settings>(json) ?? new Settings();
+            return Read();
         }
         catch { return new Settings(); }
+    }
+
+    /// <summary>
+    /// The defaults when there is no file; throws when the file is there but can't be read or parsed.
+    /// </summary>
+    private static Settings Read()
+    {
+        if (!File.Exists(FilePath)) return new Settings();
+        var json = File.ReadAllText(FilePath);
+        // This uses the default serializer options rather than ApiResponse.JsonOpts, so
+        // property names must match exactly in case.
+        return JsonSerializer.Deserialize<Settings>(json) ?? new Settings();
     }
 
     public static void Save(Settings s)
@@ -48,7 +56,7 @@ public static class SettingsService
     public static void AddRecent(string blockId)
     {
         Settings s;
-        try { s = File.Exists(FilePath) ? JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath)) ?? new Settings() : new Settings(); }
+        try { s = Read(); }
         catch { return; }
         // Removing first keeps IDs unique; re-adding an existing ID moves it to the front.
         s.RecentBlockIds.Remove(blockId);
